@@ -15,7 +15,7 @@ namespace EPiServer.Upgrade.CMS5
     /// C:\PS>Upgrade-EPiDdsIdentities -SelectedSite $site -Verbose
     /// 
     /// </example>
-    [Cmdlet(VerbsData.Upgrade, "EPiDdsIdentities", SupportsShouldProcess = true)]
+    [Cmdlet("Upgrade", "EPiDdsIdentities", SupportsShouldProcess = true)]
     public class UpgradeDdsIdentitiesCmdlet : InstallationCmdlet
     {
         /// <summary>

@@ -14,7 +14,7 @@ namespace EPiServer.Upgrade.CMS5
     /// <example>
     /// C:\PS> Upgrade-EPiSiteHostMappings -WebConfigFilePath $webConfigPath -FrameworkConfigPath $frameworkConfigPath -Verbose
     /// </example>
-    [Cmdlet(VerbsData.Upgrade, "EPiSiteHostMappings", SupportsShouldProcess = true)]
+    [Cmdlet("Upgrade", "EPiSiteHostMappings", SupportsShouldProcess = true)]
     public class UpgradeSiteHostMappingCmdlet : InstallationCmdlet
     {
         /// <summary>
