@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
@@ -52,7 +53,7 @@ namespace EPiServer.Upgrade.Tests
                 command.CommandText = sql;
                 using (var reader = command.ExecuteReader())
                 {
-                    var rows = new System.Collections.Generic.List<string>();
+                    var rows = new List<string>();
                     while (reader.Read())
                     {
                         rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));

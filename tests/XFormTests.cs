@@ -5,6 +5,8 @@ namespace EPiServer.Upgrade.Tests
 {
     public class XFormTests
     {
+        private const string Script = "$site = (New-Object EPiServer.Install.WebServer.IIS).GetWebApplication('{0}', '/')\nUpgrade-EPiXForms -SelectedSite $site -Verbose";
+
         // Object Store items: 1 the root folder /xform, 2 the folder Contact with the forms 11 and 12,
         // 3 the empty folder Empty, 13 a form under the root, and 21 and 23 posts of 11 and 13. With
         // the refused form, 14 is a form with no name under the root and 24 its post.
@@ -36,7 +38,7 @@ namespace EPiServer.Upgrade.Tests
         {
             Site site = CreateSite(true);
 
-            var powerShell = Site.Run("$site = (New-Object EPiServer.Install.WebServer.IIS).GetWebApplication('" + site.Name + "', '/')\nUpgrade-EPiXForms -SelectedSite $site -Verbose");
+            var powerShell = Site.Run(string.Format(Script, site.Name));
 
             AssertMoved(site);
             Assert.Equal(new[] { Site.Id(14), Site.Id(24) }, site.Rows("SELECT pkID FROM tblItem ORDER BY pkID"));
@@ -51,7 +53,7 @@ namespace EPiServer.Upgrade.Tests
         {
             Site site = CreateSite(false);
 
-            var powerShell = Site.Run("$site = (New-Object EPiServer.Install.WebServer.IIS).GetWebApplication('" + site.Name + "', '/')\nUpgrade-EPiXForms -SelectedSite $site -Verbose");
+            var powerShell = Site.Run(string.Format(Script, site.Name));
 
             Assert.False(powerShell.HadErrors);
             AssertMoved(site);
