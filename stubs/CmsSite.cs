@@ -21,11 +21,18 @@ namespace EPiServer.Stubs
         /// </summary>
         public static void Initialize(string siteDirectory)
         {
+            _connectionString = ReadConnectionString(siteDirectory).GetAttribute("connectionString");
+            Context.Repository.DefaultObjectStore = new CacheObjectStore("default", _connectionString);
+        }
+
+        /// <summary>
+        /// The EPiServerDB connection string element of the web.config in the site's folder.
+        /// </summary>
+        public static XmlElement ReadConnectionString(string siteDirectory)
+        {
             var webConfig = new XmlDocument();
             webConfig.Load(Path.Combine(siteDirectory, "web.config"));
-            var connectionString = (XmlElement)webConfig.SelectSingleNode("/configuration/connectionStrings/add[@name='EPiServerDB']");
-            _connectionString = connectionString.GetAttribute("connectionString");
-            Context.Repository.DefaultObjectStore = new CacheObjectStore("default", _connectionString);
+            return (XmlElement)webConfig.SelectSingleNode("/configuration/connectionStrings/add[@name='EPiServerDB']");
         }
 
         internal static SqliteConnection Open()

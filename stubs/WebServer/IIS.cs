@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Xml;
+using EPiServer.Stubs;
 
 namespace EPiServer.Install.WebServer
 {
@@ -17,9 +18,7 @@ namespace EPiServer.Install.WebServer
             string sitesRoot = Environment.GetEnvironmentVariable("IIS_SITES_ROOT")
                 ?? throw new InvalidOperationException("Set IIS_SITES_ROOT to the folder that holds the web server's sites.");
             string destinationDirectory = Path.Combine(sitesRoot, siteName, applicationName.Trim('/'));
-            var webConfig = new XmlDocument();
-            webConfig.Load(Path.Combine(destinationDirectory, "web.config"));
-            var connectionString = (XmlElement)webConfig.SelectSingleNode("/configuration/connectionStrings/add[@name='EPiServerDB']");
+            XmlElement connectionString = CmsSite.ReadConnectionString(destinationDirectory);
             return new WebApplication
             {
                 SiteName = siteName,
