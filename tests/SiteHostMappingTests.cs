@@ -16,7 +16,8 @@ namespace EPiServer.Upgrade.Tests
             File.WriteAllText(webConfig, @"<configuration><episerver xmlns=""http://EPiServer.Configuration.EPiServerSection""><workflowSettings /><sites>
 <site><siteSettings siteShortName=""One"" siteUrl=""http://one.example/"" /><siteHosts><add name=""one.example"" language=""en"" /><add name=""*"" /></siteHosts></site>
 <site siteId=""Two""><siteSettings siteUrl=""http://localhost:8080/"" /></site>
-<site><siteSettings siteShortName=""One"" siteUrl=""http://three.example:81/"" /></site></sites></episerver></configuration>");
+<site><siteSettings siteShortName=""One"" siteUrl=""http://three.example:81/"" /></site>
+<site><siteSettings siteShortName=""Four"" siteUrl=""http://four.example/"" /><siteHosts><add name=""four.example:80"" language=""sv"" /></siteHosts></site></sites></episerver></configuration>");
             File.WriteAllText(frameworkConfig, @"<episerver.framework><siteHostMapping><siteHosts siteId=""Old""><add name=""old:*"" /></siteHosts></siteHostMapping></episerver.framework>");
             string script = "Upgrade-EPiSiteHostMappings -WebConfigFilePath '" + webConfig + "' -FrameworkConfigPath '" + frameworkConfig + "' -Verbose";
             string webConfigBefore = File.ReadAllText(webConfig);
@@ -31,13 +32,13 @@ namespace EPiServer.Upgrade.Tests
             web.Load(webConfig);
             XmlNode episerver = web.DocumentElement.FirstChild;
             Assert.Equal("sites", episerver.FirstChild.LocalName);
-            Assert.Equal(new[] { "One", "Two", "One_0" }, episerver.FirstChild.ChildNodes.Cast<XmlElement>().Select(site => site.GetAttribute("siteId")));
+            Assert.Equal(new[] { "One", "Two", "One_0", "Four" }, episerver.FirstChild.ChildNodes.Cast<XmlElement>().Select(site => site.GetAttribute("siteId")));
             Assert.DoesNotContain("siteShortName", File.ReadAllText(webConfig));
             Assert.DoesNotContain("siteHosts", File.ReadAllText(webConfig));
             Assert.DoesNotContain("__", File.ReadAllText(webConfig));
             var framework = new XmlDocument();
             framework.Load(frameworkConfig);
-            Assert.Equal(new[] { "One:one.example:*=en,*=", "Two:*=,localhost:8080=", "One_0:*=,three.example:81=" },
+            Assert.Equal(new[] { "One:one.example:*=en,*=", "Two:*=,localhost:8080=", "One_0:*=,three.example:81=", "Four:four.example:80=sv" },
                 framework.SelectNodes("/episerver.framework/siteHostMapping/siteHosts").Cast<XmlElement>().Select(siteHosts => siteHosts.GetAttribute("siteId") + ":"
                     + string.Join(",", siteHosts.ChildNodes.Cast<XmlElement>().Select(add => add.GetAttribute("name") + "=" + add.GetAttribute("language")))));
             Assert.DoesNotContain("__", File.ReadAllText(frameworkConfig));

@@ -219,14 +219,15 @@ namespace EPiServer.Upgrade.CMS5
             var siteSettingsElement = siteElement.SelectSingleNode(@"epi:siteSettings", ns) as XmlElement;
             
             UriBuilder siteSettingUri = new UriBuilder(siteSettingsElement.Attributes["siteUrl"].Value);
-            // The siteUrl host is added too, unless it is already mapped by its bare host name.
+            // The siteUrl host is added too, unless it is already mapped by its bare host name
+            // or by its host name and port.
             if (!siteMappings.ContainsKey(siteSettingUri.Host))
             {
                 // UriBuilder gives -1 only when no port can be found; otherwise the port,
                 // including a default one, is added to the host name.
                 if (siteSettingUri.Port != -1)
                 {
-                    siteMappings.Add(siteSettingUri.Host + ":" + siteSettingUri.Port, null);
+                    siteMappings.TryAdd(siteSettingUri.Host + ":" + siteSettingUri.Port, null);
                 }
                 else
                 {

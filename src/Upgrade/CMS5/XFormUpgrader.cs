@@ -91,10 +91,8 @@ namespace EPiServer.Upgrade.CMS5
                 {
                     if (rowCount > 0)
                     {
-                        // Integer division: 100 / rowCount truncates, so 3 rows give 33 per row
-                        // and 99 in total, and more than 100 rows give 0 per row. With no rows the
-                        // step keeps its previous value but the loop never adds it.
-                        stepCounter = 100 / rowCount;
+                        // With no rows the step keeps its previous value but the loop never adds it.
+                        stepCounter = 100.0 / rowCount;
                     }
 
                     while (reader.Read())
@@ -179,7 +177,7 @@ namespace EPiServer.Upgrade.CMS5
                 {
                     if (rowCount > 0)
                     {
-                        stepCounter = 100 / rowCount;
+                        stepCounter = 100.0 / rowCount;
                     }
 
                     while (reader2.Read())
@@ -277,7 +275,7 @@ namespace EPiServer.Upgrade.CMS5
                 {
                     if (rowCount > 0)
                     {
-                        stepCounter = 100 / rowCount;
+                        stepCounter = 100.0 / rowCount;
                     }
 
                     while (reader.Read())
@@ -342,7 +340,7 @@ namespace EPiServer.Upgrade.CMS5
 
                         if (relatedItems.Count() > 0)
                         {
-                            stepCounter = 100 / relatedItems.Count();
+                            stepCounter = 100.0 / relatedItems.Count();
                         }
 
                         foreach (var item in relatedItems)
